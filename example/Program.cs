@@ -69,13 +69,12 @@ public class Host {
         for (int frame = 0; frame < Math.Round(seconds * 60f); frame++) Engine.Step(1f / 60f);
     }
 
-    public static EntranceTeleport AddEntrance(int id, Vector3 position) {
+    public static void AddEntrance(int id, Vector3 position) {
         EntranceTeleport entrance = new GameObject("EntranceTeleport").AddComponent<EntranceTeleport>();
         entrance.transform.position = position;
         entrance.entranceId = id;
         entrance.isEntranceToBuilding = true;
         entrance.entrancePoint = entrance.transform;
-        return entrance;
     }
 
     public string Describe() {

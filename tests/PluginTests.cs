@@ -36,19 +36,18 @@ public class PluginTests : IDisposable {
         Console.SetOut(console);
     }
 
-    private Host Start(string config = "") {
+    private void Start(string config = "") {
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
         File.WriteAllText(ConfigPath, config);
-        return host = new Host();
+        host = new Host();
     }
 
     /// <summary>Main entrance 0 far off, entrance 1 nearer, the player at the origin, landed.</summary>
-    private Host Landed(string config = "") {
+    private void Landed(string config = "") {
         Start(config);
         Host.AddEntrance(0, new Vector3(120f, 0f, 40f));
         Host.AddEntrance(1, new Vector3(-30f, 0f, 10f));
         host.Run("land");
-        return host;
     }
 
     private int Pulses => log.ToString().Split('\n').Count(line => line.Contains("TriggerPulse: SUCCESS"));
