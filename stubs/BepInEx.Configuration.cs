@@ -18,11 +18,12 @@ public class ConfigEntry<T> {
 }
 
 public class ConfigFile {
+    private readonly string path;
     private readonly Dictionary<string, string> written = new Dictionary<string, string>();
     private readonly List<(string Section, string Key, string Description, Func<object?> Value)> bound = new();
 
-    public ConfigFile(string configPath, bool saveOnInit) {
-        ConfigFilePath = configPath;
+    public ConfigFile(string configPath) {
+        path = configPath;
         if (!File.Exists(configPath)) return;
         string section = "";
         foreach (string line in File.ReadAllLines(configPath).Select(l => l.Trim())) {
@@ -31,8 +32,6 @@ public class ConfigFile {
             else if (!line.StartsWith('#') && equals > 0) written[section + "." + line[..equals].Trim()] = line[(equals + 1)..].Trim();
         }
     }
-
-    public string ConfigFilePath { get; }
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) {
         ConfigEntry<T> entry = new ConfigEntry<T>(defaultValue);
@@ -47,8 +46,8 @@ public class ConfigFile {
     }
 
     private void Save() {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath))!);
-        File.WriteAllLines(ConfigFilePath, bound.GroupBy(b => b.Section).SelectMany(section =>
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        File.WriteAllLines(path, bound.GroupBy(b => b.Section).SelectMany(section =>
             new[] { $"[{section.Key}]", "" }.Concat(section.SelectMany(b =>
                 new[] { "## " + b.Description, $"{b.Key} = {Convert.ToString(b.Value(), CultureInfo.InvariantCulture)}", "" }))));
     }

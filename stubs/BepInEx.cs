@@ -14,19 +14,17 @@ public class BepInPlugin : Attribute {
     public BepInPlugin(string GUID, string Name, string Version) {
         this.GUID = GUID;
         this.Name = Name;
-        this.Version = Version;
     }
 
     public string GUID { get; }
     public string Name { get; }
-    public string Version { get; }
 }
 
 public abstract class BaseUnityPlugin : MonoBehaviour {
     protected BaseUnityPlugin() {
         BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>()!;
         Logger = new ManualLogSource(info.Name);
-        Config = new ConfigFile(Path.Combine("BepInEx", "config", info.GUID + ".cfg"), true);
+        Config = new ConfigFile(Path.Combine("BepInEx", "config", info.GUID + ".cfg"));
     }
 
     protected ManualLogSource Logger { get; }
