@@ -13,15 +13,15 @@ public class HUDManager : MonoBehaviour {
 
     /// <summary>Seconds left of the running scan.</summary>
     public float playerPingingScan;
+    private InputAction? pingScan;
 
     private void Awake() {
         Instance = this;
-        InputAction? pingScan = InputSystem.actions?.FindAction("PingScan", false);
+        pingScan = InputSystem.actions?.FindAction("PingScan", false);
         if (pingScan != null) pingScan.performed += PingScan_performed;
     }
 
     private void OnDestroy() {
-        InputAction? pingScan = InputSystem.actions?.FindAction("PingScan", false);
         if (pingScan != null) pingScan.performed -= PingScan_performed;
     }
 
