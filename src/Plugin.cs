@@ -22,7 +22,7 @@ public class Plugin : BaseUnityPlugin {
     /// Shared cooldown stamp for both the mouse poll and the PingScan poll, so one press does not
     /// fire twice within 0.45 s.
     /// </summary>
-    private float lastMouseScanTime = -1f;
+    private float lastPolledScanTime = -1f;
     private bool subscribedToGlobalScanAction = false;
     
     private void Awake() {
@@ -72,8 +72,8 @@ public class Plugin : BaseUnityPlugin {
         try {
             // Fires on press and again about every 0.45 s while held; TriggerPulse adds its own
             // 0.35 s gate.
-            if (Mouse.current != null && (Mouse.current.rightButton.wasPressedThisFrame || (Mouse.current.rightButton.isPressed && Time.time - lastMouseScanTime > 0.45f))) {
-                lastMouseScanTime = Time.time;
+            if (Mouse.current != null && (Mouse.current.rightButton.wasPressedThisFrame || (Mouse.current.rightButton.isPressed && Time.time - lastPolledScanTime > 0.45f))) {
+                lastPolledScanTime = Time.time;
                 Log?.LogInfo("Scan triggered via Mouse.current.rightButton!");
                 PulseTrailRenderer.Instance?.TriggerPulse();
             }
@@ -86,8 +86,8 @@ public class Plugin : BaseUnityPlugin {
             var action = InputSystem.actions?.FindAction("PingScan", false);
             if (action != null) {
                 if (action.WasPressedThisFrame() || action.triggered) {
-                    if (Time.time - lastMouseScanTime > 0.45f) {
-                        lastMouseScanTime = Time.time;
+                    if (Time.time - lastPolledScanTime > 0.45f) {
+                        lastPolledScanTime = Time.time;
                         Log?.LogInfo("Scan triggered via InputSystem PingScan.WasPressedThisFrame!");
                         PulseTrailRenderer.Instance?.TriggerPulse();
                     }
