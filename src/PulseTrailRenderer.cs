@@ -272,7 +272,7 @@ public class PulseTrailRenderer : MonoBehaviour {
         int terrainMask = StartOfRound.Instance != null ? StartOfRound.Instance.walkableSurfacesMask : ~0;
         
         for (int i = 1; i < segments; i++) {
-            float t = (float)i / (float)segments;
+            float t = (float)i / segments;
             Vector3 lerpPos = Vector3.Lerp(playerPos, targetWorldPos, t);
             
             // Conform to terrain height
